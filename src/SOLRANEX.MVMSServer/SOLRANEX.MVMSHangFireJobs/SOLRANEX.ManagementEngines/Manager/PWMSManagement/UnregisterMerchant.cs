@@ -1,0 +1,9 @@
+using Common.Message.PWMSMessages;
+
+namespace SOLRANEX.PWMSManagement
+{
+    public class UnregisterMerchant : UnregisterMerchant<UnregisterWalletMerchantReq, UnregisterWalletMerchantRes>
+    {
+
+    }
+}
