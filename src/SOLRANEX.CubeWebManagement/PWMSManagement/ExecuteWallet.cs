@@ -334,7 +334,7 @@ namespace SOLRANEX.PWMSManagement
                     bool.TryParse(Framework.Manager.SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.IsUseSignalR), out isUseSignalR);
                     if (isUseSignalR && qrOrder != null && qrOrder.OrderSource == 2)
                     {
-                        BackgroundJob.Enqueue(() => CheckTxnStatus());
+                        BackgroundJob.Enqueue(() => CheckTxnStatus(qrOrder));
                     }
 
                     if (!transactionAlreadyExist)
@@ -385,7 +385,7 @@ namespace SOLRANEX.PWMSManagement
         /// <summary>
         /// Check status with Merchant website
         /// </summary>
-        public void CheckTxnStatus()
+        public void CheckTxnStatus(QROrder qrOrder)
         {
             try
             {
@@ -750,18 +750,6 @@ namespace SOLRANEX.PWMSManagement
         {
             string formattedAmount = string.Format("{0} {1}", currencyCode, amount);
             return formattedAmount;
-        }
-
-        protected string GetNotificationMessage(NotificationMessagesEnum messageKey, CUBELang lang)
-        {
-            CultureInfo cInfo = base.GetCulture(lang);
-            object response = Common.Constants.Resources.NotificationMessages.ResourceManager.GetObject(Convert.ToString(messageKey), cInfo);
-            if (response != null && !string.IsNullOrWhiteSpace(response.ToString()))
-            {
-                return response.ToString();
-            }
-
-            return string.Empty;
         }
 
         private Tuple<Transaction, Transaction> StoreTransaction(int amount, int feeAmount, int tipAmount, string mobileNumber, string reference, string senderName,
