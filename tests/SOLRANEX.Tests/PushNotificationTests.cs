@@ -1,0 +1,46 @@
+using Xunit;
+
+namespace SOLRANEX.Tests
+{
+    public class PushNotificationTests : ServiceTest
+    {
+        private static object Request(decimal merchantId, int pwmsTxnId) => new
+        {
+            MerchantId = merchantId, DateTimeLocalTrxn = "20261210120000", PWMSTxnId = pwmsTxnId, NotificationType = 1, From = "01001234567",
+            FromName = "Omar Hassan", To = merchantId.ToString(), ToName = "Merchant", FormatAmount = "EGP 50.00", FormatAmount_Ar = "ج.م 50.00"
+        };
+
+        [Fact]
+        public void RequestToPayIsStoredAndPushedInTheUsersLanguage()
+        {
+            Assert.Equal("Success", (string)Post("PushNotification", Request(1001, 5001))["MWMessage"]);
+            Assert.Equal("Success", (string)Post("PushNotification", Request(1002, 5002))["MWMessage"]);
+
+            Assert.Equal("Omar Hassan requests a payment of EGP 50.00|Omar Hassan يطلب دفع ج.م 50.00", Sql("SELECT Message || '|' || MessageAr FROM UserNotification WHERE PWMSTransId = 5001"));
+            Assert.Contains("push fb-token-1001 [En]: Omar Hassan requests a payment of EGP 50.00", HostOutput("fb-token-1001"));
+            Assert.Contains("push fb-token-1002 [Ar]: Omar Hassan يطلب دفع ج.م 50.00", HostOutput("fb-token-1002"));
+        }
+
+        [Fact]
+        public void TheSameTransactionAgainStoresAndPushesNothing()
+        {
+            Post("PushNotification", Request(1001, 5001));
+            HostOutput("fb-token-1001");
+
+            Assert.Equal("Success", (string)Post("PushNotification", Request(1001, 5001))["MWMessage"]);
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal("1", Sql("SELECT count(*) FROM UserNotification"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(HostOutput("push"), "push fb-token-1001"));
+        }
+
+        [Fact]
+        public void AMerchantWithoutWalletOrARequestWithoutTransactionIsRefused()
+        {
+            Ticket(Post("PushNotification", Request(1001, 0)));
+            Sql("UPDATE Merchant SET WalletAccountId = NULL WHERE MerchantRefId = 1");
+            Ticket(Post("PushNotification", Request(1001, 5001)));
+
+            Assert.Equal("0", Sql("SELECT count(*) FROM UserNotification"));
+        }
+    }
+}

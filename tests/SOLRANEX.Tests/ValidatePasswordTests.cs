@@ -1,0 +1,41 @@
+using SOLRANEX.Security;
+using Xunit;
+
+namespace SOLRANEX.Tests
+{
+    public class ValidatePasswordTests : ServiceTest
+    {
+        private object Request(string password, decimal merchantId = 1001, string secureHash = null) => new
+        {
+            MerchantId = merchantId, DateTimeLocalTrxn = "20261210120000", Password = RC5DataEncryption.EncryptData(password), SecureHash = secureHash
+        };
+
+        [Fact]
+        public void RightPasswordSucceedsAndWrongOneFails()
+        {
+            Assert.Equal("Success", (string)Post("ValidatePassword", Request("Coffee@2026"))["MWMessage"]);
+            Assert.Equal("Failure", (string)Post("ValidatePassword", Request("coffee@2026"))["MWMessage"]);
+        }
+
+        [Fact]
+        public void WithoutMerchantIdAnswersATicketAndStoresTheException()
+        {
+            var response = Post("ValidatePassword", Request("Coffee@2026", merchantId: 0));
+
+            Assert.Equal("96", (string)response["MWActionCode"]);
+            long ticket = Ticket(response);
+            Assert.Contains("MerchantId", Sql($"SELECT Message FROM ExceptionLog WHERE Id = {ticket} AND CommunicationLogId IS NOT NULL"));
+        }
+
+        [Fact]
+        public void WithSecureHashOnOnlyTheHashOfTheFieldsPasses()
+        {
+            Sql("UPDATE ConfParameter SET Value = 'true' WHERE Name = 'SecureHashEnabled'");
+            string hash = SecureHash.GenerateSecureHash("CardAcceptorIDcode=1001&DateTimeLocalTrxn=20261210120000", Sql("SELECT Value FROM ConfParameter WHERE Name = 'PWMSSecretKey'"));
+
+            Ticket(Post("ValidatePassword", Request("Coffee@2026", secureHash: hash.ToLower())));
+            Ticket(Post("ValidatePassword", Request("Coffee@2026")));
+            Assert.Equal("Success", (string)Post("ValidatePassword", Request("Coffee@2026", secureHash: hash))["MWMessage"]);
+        }
+    }
+}
