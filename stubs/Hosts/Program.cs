@@ -7,6 +7,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Hosts
 {
@@ -20,7 +21,9 @@ namespace Hosts
         /// <summary>The orders are read from the file given as --orders (orders.json beside the program when none).</summary>
         public static WebApplication Build(string[] args)
         {
-            var app = WebApplication.CreateBuilder(args).Build();
+            var builder = WebApplication.CreateBuilder(args);
+            builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
+            var app = builder.Build();
             InvoiceCloud.Map(app, app.Configuration["orders"] ?? Path.Combine(AppContext.BaseDirectory, "orders.json"));
             app.MapPost("/Push", (JsonElement push) =>
             {

@@ -106,7 +106,8 @@ namespace SOLRANEX.Tests
         [Fact]
         public void PaymentOfAQROrderIsConfirmedAtInvoiceCloudAndMarksTheRequestPaid()
         {
-            Sql("INSERT INTO UserNotification (Date, PWMSTransId, MerchantRefId, IsPaid) VALUES ('2026-12-10', 9003, 1, 0)");
+            Sql("INSERT INTO UserNotification (Date, PWMSTransId, MerchantRefId, IsPaid) VALUES ('2026-12-10', 9003, 1, 0);" +
+                "UPDATE ConfParameter SET Value = 'true' WHERE Name = 'IsUseSignalR'; UPDATE QROrder SET OrderSource = 2 WHERE Id = 3");
 
             long id = (long)Post("ExecuteWallet", Wallet("00", "RRN-7", 1000, new { PWMSTxnId = 9003 }))["ReferenceNumber"];
             WaitForJobs();
@@ -115,6 +116,7 @@ namespace SOLRANEX.Tests
             Assert.Equal(id.ToString(), Sql("SELECT TransactionId FROM QROrder WHERE Id = 3"));
             Assert.Contains("\"MWMessage\":\"Payment confirmed\"", Sql("SELECT ExternalResponse FROM CommunicationLog WHERE OperationName = 'ConfirmPaymentOrderService'"));
             Assert.Equal("1", Sql("SELECT IsPaid FROM UserNotification WHERE PWMSTransId = 9003"));
+            Assert.Contains("\"OrderStatus\":5", Sql("SELECT ExternalResponse FROM CommunicationLog WHERE OperationName = 'CheckStatus'"));
         }
     }
 }

@@ -1,5 +1,7 @@
+using System;
 using System.Text;
 using Framework.Definitions;
+using Newtonsoft.Json;
 
 namespace Common.Message.PWMSMessages
 {
@@ -117,6 +119,21 @@ namespace Common.Message.PWMSMessages
     {
         public long ReferenceNumber { get; set; }
         public bool EnableMultiRefundPerBank { get; set; }
+        [JsonConverter(typeof(StringBuilderConverter))]
         public StringBuilder MessageToBeLogged { get; set; }
+    }
+
+    /// <summary>Writes a StringBuilder as its text, and reads it back.</summary>
+    public class StringBuilderConverter : JsonConverter<StringBuilder>
+    {
+        public override void WriteJson(JsonWriter writer, StringBuilder value, JsonSerializer serializer)
+        {
+            writer.WriteValue(value?.ToString());
+        }
+
+        public override StringBuilder ReadJson(JsonReader reader, Type objectType, StringBuilder existingValue, bool hasExistingValue, JsonSerializer serializer)
+        {
+            return reader.Value == null ? null : new StringBuilder((string)reader.Value);
+        }
     }
 }
