@@ -65,16 +65,17 @@ namespace Framework.Core
             }
             response.IsShadowUpdated = true;
             decimal amount = decimal.Parse(request.TxnAmount, CultureInfo.InvariantCulture);
+            bool isDebit = requireBalance || IsDebit(request.TxnTypeId);
             if (balance.TransactionLimit > 0 && amount > balance.TransactionLimit)
             {
                 response.TransactionLimitStatus = 1;
                 response.ErrorMessage = "Amount is over the transaction limit";
             }
-            else if ((requireBalance || IsDebit(request.TxnTypeId)) && amount > balance.Balance)
+            else if (isDebit && amount > balance.Balance)
             {
                 response.ErrorMessage = "Shadow balance does not cover the amount";
             }
-            else if (!requireBalance && !IsDebit(request.TxnTypeId) && balance.BalanceLimit > 0 && balance.Balance + amount > balance.BalanceLimit)
+            else if (!isDebit && balance.BalanceLimit > 0 && balance.Balance + amount > balance.BalanceLimit)
             {
                 response.ErrorMessage = "Amount takes the shadow balance past its limit";
             }
@@ -93,7 +94,8 @@ namespace Framework.Core
             db.AMSTransaction.Add(new AMSTransaction
             {
                 TxnId = request.TrxnId, MerchantRefId = request.CurrentMerchant.MerchantRefId, NetAmount = request.NetAmount, MDRValue = request.MDRValue,
-                ConsumerAmount = decimal.Parse(request.TxnAmount, CultureInfo.InvariantCulture) + decimal.Parse(request.FeeAmount) + decimal.Parse(request.TipAmount)
+                ConsumerAmount = decimal.Parse(request.TxnAmount, CultureInfo.InvariantCulture) + decimal.Parse(request.FeeAmount, CultureInfo.InvariantCulture)
+                    + decimal.Parse(request.TipAmount, CultureInfo.InvariantCulture)
             });
             ShadowBalance balance = Find(db, request);
             if (balance != null)
