@@ -1,6 +1,8 @@
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
+using Common.Message.PWMSMessages;
+using Framework.Core;
 using Hangfire;
 using Hangfire.InMemory;
 using Microsoft.AspNetCore.Builder;
@@ -35,21 +37,21 @@ namespace SOLRANEX.CubeWebManagement
             var jobServer = new BackgroundJobServer();
             app.Lifetime.ApplicationStopping.Register(jobServer.Dispose);
 
-            Map<ExecuteWallet, Common.Message.PWMSMessages.WalletTrxnReq>(app, nameof(ExecuteWallet), (cube, req) => cube.ExecuteOperation(req));
-            Map<CheckMerchantLimit, Common.Message.PWMSMessages.CheckMerchantLimitReq>(app, nameof(CheckMerchantLimit), (cube, req) => cube.ExecuteOperation(req));
-            Map<PushNotification, Common.Message.PWMSMessages.PushNotificationReq>(app, nameof(PushNotification), (cube, req) => cube.ExecuteOperation(req));
-            Map<ValidatePassword, Common.Message.PWMSMessages.ValidatePasswordReq>(app, nameof(ValidatePassword), (cube, req) => cube.ExecuteOperation(req));
-            Map<UnregisterMerchant, Common.Message.PWMSMessages.UnregisterWalletMerchantReq>(app, nameof(UnregisterMerchant), (cube, req) => cube.ExecuteOperation(req));
+            Map<ExecuteWallet, WalletTrxnReq, WalletTrxnRes>(app);
+            Map<CheckMerchantLimit, CheckMerchantLimitReq, CheckMerchantLimitRes>(app);
+            Map<PushNotification, PushNotificationReq, PushNotificationRes>(app);
+            Map<ValidatePassword, ValidatePasswordReq, ValidatePasswordRes>(app);
+            Map<UnregisterMerchant, UnregisterWalletMerchantReq, UnregisterWalletMerchantRes>(app);
             return app;
         }
 
-        /// <summary>POST /PWMSManagement/{name}: the body (JSON, the message's own property names) to a new cube, its response back as JSON.</summary>
-        private static void Map<TCube, TReq>(WebApplication app, string name, System.Func<TCube, TReq, object> execute) where TCube : new()
+        /// <summary>POST /PWMSManagement/{cube}: the body (JSON, the message's own property names) to a new cube, its response back as JSON.</summary>
+        private static void Map<TCube, TReq, TRes>(WebApplication app) where TCube : CubeOperationBase<TReq, TRes>, new() where TReq : new() where TRes : new()
         {
-            app.MapPost("/PWMSManagement/" + name, async (HttpContext context) =>
+            app.MapPost("/PWMSManagement/" + typeof(TCube).Name, async (HttpContext context) =>
             {
                 string body = await new StreamReader(context.Request.Body, Encoding.UTF8).ReadToEndAsync();
-                object response = await Task.Run(() => execute(new TCube(), JsonConvert.DeserializeObject<TReq>(body)));
+                TRes response = await Task.Run(() => new TCube().ExecuteOperation(JsonConvert.DeserializeObject<TReq>(body)));
                 context.Response.ContentType = "application/json";
                 await context.Response.WriteAsync(JsonConvert.SerializeObject(response));
             });
