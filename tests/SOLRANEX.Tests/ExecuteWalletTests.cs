@@ -32,7 +32,7 @@ namespace SOLRANEX.Tests
             Assert.Equal("110350", Balance(1)); // 100000 + 10000 + 300 + 200 - 1.5% of 10000
             Assert.Matches("notify /merchant1001: .*\"SystemReference\":\"" + id + "\".*\"SecureHash\":\"[0-9A-F]{64}\"", HostOutput("notify"));
             Assert.Equal("3", Sql($"SELECT Reported FROM \"Transaction\" WHERE ID = {id}"));
-            Assert.Contains("push fb-token-1001 [En]: You received EGP 105.00 from Omar Hassan", HostOutput("push"));
+            Assert.Contains("push fb-token-1001 [En]: Transfer of EGP 105.00 with Omar Hassan completed", HostOutput("push"));
             Assert.Contains(Directory.GetFiles("Mails"), mail => File.ReadAllText(mail).Contains("settlement@bank1.example") && File.ReadAllText(mail).Contains("RRN-1"));
             Assert.Contains("TransactionID: RRN-1", File.ReadAllText(Path.Combine("Logs", "ExecuteWallet.log")));
         }
@@ -55,9 +55,25 @@ namespace SOLRANEX.Tests
             Post("ExecuteWallet", Wallet("03", "RRN-2", 5000, new { SenderIDcode = 1002, SenderTerminalID = 2002 }));
             WaitForJobs();
 
-            Assert.Equal("1:10,2:7", Sql("SELECT group_concat(MerchantRefId || ':' || TxnTypeId) FROM (SELECT * FROM \"Transaction\" WHERE ExternalReceiptNo = 'RRN-2' ORDER BY ID)"));
+            Assert.Equal("1:7,2:10", Sql("SELECT group_concat(MerchantRefId || ':' || TxnTypeId) FROM (SELECT * FROM \"Transaction\" WHERE ExternalReceiptNo = 'RRN-2' ORDER BY ID)"));
             Assert.Equal("104925", Balance(1)); // credit of 5000 less 1.5%
             Assert.Equal("95050", Balance(2)); // debit of 5000 less 1%
+            Assert.Contains("push fb-token-1001 [En]: Transfer of EGP 50.00 with Omar Hassan completed", HostOutput("push"));
+            Assert.Contains("push fb-token-1002 [Ar]: اكتمل تحويل", HostOutput("push"));
+        }
+
+        [Fact]
+        public void MerchantToMerchantRefundAddsToItsOriginalsRunningDebit()
+        {
+            Post("ExecuteWallet", Wallet("03", "RRN-2", 5000, new { SenderIDcode = 1002, SenderTerminalID = 2002 }));
+            WaitForJobs();
+            Post("ExecuteWallet", Wallet("09", "RRN-11", 1000, new { CardAcceptorIDcode = 1002, CardAcceptorTerminalID = 2002, SenderIDcode = 1001,
+                SenderTerminalID = 2001, OriginalTahweelTransactionId = "RRN-2", RefundSource = 1 }));
+            WaitForJobs();
+
+            string original = Sql("SELECT ID FROM \"Transaction\" WHERE ExternalReceiptNo = 'RRN-2' AND MerchantRefId = 1");
+            Assert.Equal(original, Sql("SELECT OriginalTxnId FROM \"Transaction\" WHERE ExternalReceiptNo = 'RRN-11' AND MerchantRefId = 1 AND TxnTypeId = 14"));
+            Assert.Equal("1000|1", Sql($"SELECT CAST(RunningDR AS INTEGER) || '|' || RunningDRCount FROM RefundShadowBalance WHERE TxnId = {original}"));
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace Common.Constants
 
     public enum TransactionTypeLookup
     {
-        BankToWalletSend = 5, QRPaymentPresentment = 6, M2MSend = 7, Payment = 8, M2MReceive = 10, M2MRefundReceive = 11,
+        BankToWalletSend = 5, QRPaymentPresentment = 6, M2MReceive = 7, Payment = 8, M2MSend = 10, M2MRefundReceive = 11,
         Refund = 12, PaymentRefund = 13, M2MRefundSend = 14, CashIn = 27, CashOut = 28, TopUp = 29
     }
 
