@@ -5,10 +5,10 @@ namespace SOLRANEX.Tests
 {
     public class CheckMerchantLimitTests : ServiceTest
     {
-        private JObject Check(decimal amount, decimal merchantId = 1001, string serviceCode = "00", string refNumber = null) => Post("CheckMerchantLimit", new
+        private JObject Check(decimal amount, decimal merchantId = 1001, string serviceCode = "00", string refNumber = null, string secureHash = null) => Post("CheckMerchantLimit", new
         {
             MerchantId = merchantId, TerminalId = merchantId + 1000, DateTimeLocalTrxn = "20261210120000", ServiceCode = serviceCode,
-            AmountTrxn = amount, MerchantLimitType = 1, MethodId = 1, RefNumber = refNumber
+            AmountTrxn = amount, MerchantLimitType = 1, MethodId = 1, RefNumber = refNumber, SecureHash = secureHash
         });
 
         [Fact]
@@ -40,6 +40,16 @@ namespace SOLRANEX.Tests
             Assert.False((bool)Check(9500)["IsValidMerchantBalanceLimit"]); // credit past the balance limit
             Assert.False((bool)Check(1500, serviceCode: "11")["IsValidMerchantBalanceLimit"]); // debit past the balance
             Assert.True((bool)Check(1000, serviceCode: "11")["IsValidMerchantBalanceLimit"]);
+        }
+
+        [Fact]
+        public void WithSecureHashOnEveryFieldIsSigned()
+        {
+            string hash = SecureHashOn("AmountTrxn=100.00&CardAcceptorIDcode=1001&DateTimeLocalTrxn=20261210120000&FeeAmount=0.00&MerchantLimitType=1&MethodId=1" +
+                "&SameAmount=False&ServiceCode=00&TerminalId=2001&TipAmount=0.00");
+
+            Ticket(Check(100, refNumber: "1", secureHash: hash));
+            Assert.Equal(2, (int)Check(100, secureHash: hash)["Success"]);
         }
 
         [Fact]

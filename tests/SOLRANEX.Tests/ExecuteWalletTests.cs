@@ -86,6 +86,17 @@ namespace SOLRANEX.Tests
         }
 
         [Fact]
+        public void WithSecureHashOnEveryFieldIsSigned()
+        {
+            string hash = SecureHashOn("AmountTrxn=10000&CardAcceptorIDcode=1001&CardAcceptorTerminalID=2001&DateTimeLocalTrxn=20261210120000&FeeAmount=0&IsLogForBusinessExp=False" +
+                "&PWMSTxnId=0&ReceiverName=Omar Hassan&ReferenceNumber=RRN-1&SenderIDcode=0&SenderName=Omar Hassan&SenderTerminalID=0&ServiceCode=00&TipAmount=0");
+
+            Ticket(Post("ExecuteWallet", Wallet("00", "RRN-1", 10000, new { FeeAmount = 5000, SecureHash = hash })));
+            Assert.Equal("0", Sql("SELECT count(*) FROM \"Transaction\""));
+            Assert.True((long)Post("ExecuteWallet", Wallet("00", "RRN-1", 10000, new { SecureHash = hash }))["ReferenceNumber"] > 0);
+        }
+
+        [Fact]
         public void RefundIsLinkedToItsOriginal()
         {
             long original = (long)Post("ExecuteWallet", Wallet("00", "RRN-1", 10000))["ReferenceNumber"];

@@ -4,10 +4,10 @@ namespace SOLRANEX.Tests
 {
     public class PushNotificationTests : ServiceTest
     {
-        private static object Request(decimal merchantId, int pwmsTxnId) => new
+        private static object Request(decimal merchantId, int pwmsTxnId, string secureHash = null) => new
         {
             MerchantId = merchantId, DateTimeLocalTrxn = "20261210120000", PWMSTxnId = pwmsTxnId, NotificationType = 1, From = "01001234567",
-            FromName = "Omar Hassan", To = merchantId.ToString(), ToName = "Merchant", FormatAmount = "EGP 50.00", FormatAmount_Ar = "ج.م 50.00"
+            FromName = "Omar Hassan", To = merchantId.ToString(), ToName = "Merchant", FormatAmount = "EGP 50.00", FormatAmount_Ar = "ج.م 50.00", SecureHash = secureHash
         };
 
         [Fact]
@@ -31,6 +31,17 @@ namespace SOLRANEX.Tests
             System.Threading.Thread.Sleep(500);
             Assert.Equal("1", Sql("SELECT count(*) FROM UserNotification"));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(HostOutput("push"), "push fb-token-1001"));
+        }
+
+        [Fact]
+        public void WithSecureHashOnEveryFieldIsSigned()
+        {
+            string hash = SecureHashOn("CardAcceptorIDcode=1001&DateTimeLocalTrxn=20261210120000&FormatAmount=EGP 50.00&FormatAmount_Ar=ج.م 50.00&From=01001234567" +
+                "&FromName=Omar Hassan&NotificationType=1&PWMSTxnId=5001&To=1001&ToName=Merchant");
+
+            Ticket(Post("PushNotification", Request(1001, 5002, hash)));
+            Assert.Equal("Success", (string)Post("PushNotification", Request(1001, 5001, hash))["MWMessage"]);
+            Assert.Equal("5001", Sql("SELECT group_concat(PWMSTransId) FROM UserNotification"));
         }
 
         [Fact]

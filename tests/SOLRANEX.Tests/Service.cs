@@ -86,6 +86,13 @@ namespace SOLRANEX.Tests
             return hostOutput.ToString();
         }
 
+        /// <summary>Turns the secure hash on; answers the hash of the data with the seeded PWMSSecretKey.</summary>
+        protected static string SecureHashOn(string data)
+        {
+            Sql("UPDATE ConfParameter SET Value = 'true' WHERE Name = 'SecureHashEnabled'");
+            return SOLRANEX.Security.SecureHash.GenerateSecureHash(data, Sql("SELECT Value FROM ConfParameter WHERE Name = 'PWMSSecretKey'"));
+        }
+
         /// <summary>The error ticket in a response's MWMessage; fails when there is none.</summary>
         protected static long Ticket(JObject response)
         {

@@ -30,6 +30,16 @@ namespace SOLRANEX.Tests
         }
 
         [Fact]
+        public void WithSecureHashOnTheTerminalIsSigned()
+        {
+            string hash = SecureHashOn("CardAcceptorIDcode=1003&DateTimeLocalTrxn=20261210120000&TerminalId=2003");
+
+            Ticket(Post("UnregisterMerchant", new { MerchantId = 1003, TerminalId = 2003, DateTimeLocalTrxn = "20261210120000", SecureHash = SecureHashOn("CardAcceptorIDcode=1003&DateTimeLocalTrxn=20261210120000") }));
+            Assert.Null((string)Post("UnregisterMerchant", new { MerchantId = 1003, TerminalId = 2003, DateTimeLocalTrxn = "20261210120000", SecureHash = hash })["MWMessage"]);
+            Assert.Equal("0", Sql("SELECT count(*) FROM TerminalMerchant WHERE NodeId = 3"));
+        }
+
+        [Fact]
         public void AnUnknownTerminalIsRefusedWithATicket()
         {
             Ticket(Post("UnregisterMerchant", new { MerchantId = 1003, TerminalId = 9999, DateTimeLocalTrxn = "20261210120000" }));

@@ -30,11 +30,11 @@ namespace SOLRANEX.Tests
         [Fact]
         public void WithSecureHashOnOnlyTheHashOfTheFieldsPasses()
         {
-            Sql("UPDATE ConfParameter SET Value = 'true' WHERE Name = 'SecureHashEnabled'");
-            string hash = SecureHash.GenerateSecureHash("CardAcceptorIDcode=1001&DateTimeLocalTrxn=20261210120000", Sql("SELECT Value FROM ConfParameter WHERE Name = 'PWMSSecretKey'"));
+            string hash = SecureHashOn("CardAcceptorIDcode=1001&DateTimeLocalTrxn=20261210120000&Password=" + RC5DataEncryption.EncryptData("Coffee@2026"));
 
             Ticket(Post("ValidatePassword", Request("Coffee@2026", secureHash: hash.ToLower())));
             Ticket(Post("ValidatePassword", Request("Coffee@2026")));
+            Ticket(Post("ValidatePassword", Request("coffee@2026", secureHash: hash)));
             Assert.Equal("Success", (string)Post("ValidatePassword", Request("Coffee@2026", secureHash: hash))["MWMessage"]);
         }
     }

@@ -179,6 +179,7 @@ namespace SOLRANEX.PWMSManagement
                 Dictionary<string, string> requestForSecureHashValidation = new Dictionary<string, string>();
                 requestForSecureHashValidation.Add(MwServerConstants.DateTimeLocalTrxn, requestParameter.DateTimeLocalTrxn);
                 requestForSecureHashValidation.Add(MwServerConstants.CardAcceptorIDcode, requestParameter.MerchantId.ToString("0"));
+                requestForSecureHashValidation.Add(MwServerConstants.TerminalId, requestParameter.TerminalId.ToString("0"));
                 string composedData = ComposeData(requestForSecureHashValidation);
                 string generatedSecureHash = string.Empty;
                 try

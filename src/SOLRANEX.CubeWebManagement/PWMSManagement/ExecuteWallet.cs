@@ -1127,6 +1127,27 @@ namespace SOLRANEX.PWMSManagement
                 requestParams.Add(MwServerConstants.CardAcceptorTerminalID, transaction.CardAcceptorTerminalID.ToString("0"));
                 requestParams.Add(MwServerConstants.CardAcceptorIDcode, transaction.CardAcceptorIDcode.ToString("0"));
                 requestParams.Add(MwServerConstants.DateTimeLocalTrxn, transaction.DateTimeLocalTrxn);
+                requestParams.Add(nameof(transaction.SenderIDcode), transaction.SenderIDcode.ToString("0"));
+                requestParams.Add(nameof(transaction.SenderTerminalID), transaction.SenderTerminalID.ToString("0"));
+                requestParams.Add(MwServerConstants.ServiceCode, transaction.ServiceCode);
+                requestParams.Add(nameof(transaction.ReferenceNumber), transaction.ReferenceNumber);
+                requestParams.Add(nameof(transaction.FeeAmount), transaction.FeeAmount.ToString());
+                requestParams.Add(nameof(transaction.TipAmount), transaction.TipAmount.ToString());
+                requestParams.Add(MwServerConstants.TransactionId, transaction.PWMSTxnId.ToString());
+                requestParams.Add(nameof(transaction.OrderId), transaction.OrderId);
+                requestParams.Add(nameof(transaction.AdditionalDataField), transaction.AdditionalDataField);
+                requestParams.Add(nameof(transaction.IsLogForBusinessExp), transaction.IsLogForBusinessExp.ToString());
+                requestParams.Add(nameof(transaction.OriginalTahweelTransactionId), transaction.OriginalTahweelTransactionId);
+                requestParams.Add(nameof(transaction.TahweelSchemeName), transaction.TahweelSchemeName);
+                requestParams.Add(nameof(transaction.PayerAccount), transaction.PayerAccount);
+                requestParams.Add(nameof(transaction.SenderMobileNumber), transaction.SenderMobileNumber);
+                requestParams.Add(nameof(transaction.SenderName), transaction.SenderName);
+                requestParams.Add(nameof(transaction.ReceiverMobileNumber), transaction.ReceiverMobileNumber);
+                requestParams.Add(nameof(transaction.ReceiverName), transaction.ReceiverName);
+                requestParams.Add(nameof(transaction.CashTxnTerminalId), transaction.CashTxnTerminalId);
+                requestParams.Add(nameof(transaction.RefundSource), Convert.ToString(transaction.RefundSource));
+                requestParams.Add(nameof(transaction.RefundReason), transaction.RefundReason);
+                requestParams.Add(nameof(transaction.RefundUserCreatorId), transaction.RefundUserCreatorId);
 
                 dataToHash = this.ComposeData(requestParams);
                 generatedHash = string.Empty;

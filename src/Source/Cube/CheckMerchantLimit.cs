@@ -344,6 +344,15 @@ namespace SOLRANEX.PWMSManagement
                 var hashParameters = new Dictionary<string, string>();
                 hashParameters.Add(MwServerConstants.DateTimeLocalTrxn, requestParameter.DateTimeLocalTrxn);
                 hashParameters.Add(MwServerConstants.CardAcceptorIDcode, requestParameter.MerchantId.ToString("0"));
+                hashParameters.Add(MwServerConstants.TerminalId, requestParameter.TerminalId?.ToString("0"));
+                hashParameters.Add(MwServerConstants.ServiceCode, requestParameter.ServiceCode);
+                hashParameters.Add(nameof(requestParameter.RefNumber), requestParameter.RefNumber);
+                hashParameters.Add(MwServerConstants.AmountTrxn, requestParameter.AmountTrxn.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                hashParameters.Add(nameof(requestParameter.FeeAmount), requestParameter.FeeAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                hashParameters.Add(nameof(requestParameter.TipAmount), requestParameter.TipAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture));
+                hashParameters.Add(nameof(requestParameter.MerchantLimitType), requestParameter.MerchantLimitType.ToString());
+                hashParameters.Add(nameof(requestParameter.MethodId), requestParameter.MethodId.ToString());
+                hashParameters.Add(nameof(requestParameter.SameAmount), requestParameter.SameAmount.ToString());
 
                 var strData = this.ComposeData(hashParameters);
 

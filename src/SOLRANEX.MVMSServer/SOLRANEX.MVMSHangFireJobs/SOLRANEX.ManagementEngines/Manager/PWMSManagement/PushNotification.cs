@@ -178,6 +178,15 @@ namespace SOLRANEX.PWMSManagement
                 System.Collections.Generic.Dictionary<string, string> inputParams = new System.Collections.Generic.Dictionary<string, string>();
                 inputParams.Add(MwServerConstants.CardAcceptorIDcode, request.MerchantId.ToString("0"));
                 inputParams.Add(MwServerConstants.DateTimeLocalTrxn, request.DateTimeLocalTrxn);
+                inputParams.Add(MwServerConstants.TransactionId, request.PWMSTxnId.ToString());
+                inputParams.Add(nameof(request.NotificationType), request.NotificationType.ToString());
+                inputParams.Add(nameof(request.From), request.From);
+                inputParams.Add(nameof(request.FromName), request.FromName);
+                inputParams.Add(nameof(request.To), request.To);
+                inputParams.Add(nameof(request.ToName), request.ToName);
+                inputParams.Add(nameof(request.FormatAmount), request.FormatAmount);
+                inputParams.Add(nameof(request.FormatAmount_Ar), request.FormatAmount_Ar);
+                inputParams.Add(nameof(request.ISOQR), request.ISOQR);
                 string strUniqueData = ComposeData(inputParams);
 
                 string generatedSecureHash = string.Empty;

@@ -134,6 +134,7 @@ namespace SOLRANEX.PWMSManagement
                 System.Collections.Generic.Dictionary<string, string> inputParams = new System.Collections.Generic.Dictionary<string, string>();
                 inputParams.Add(MwServerConstants.CardAcceptorIDcode, request.MerchantId.ToString("0"));
                 inputParams.Add(MwServerConstants.DateTimeLocalTrxn, request.DateTimeLocalTrxn);
+                inputParams.Add(nameof(request.Password), request.Password);
                 string strUniqueData = ComposeData(inputParams);
 
                 string generatedSecureHash = string.Empty;
