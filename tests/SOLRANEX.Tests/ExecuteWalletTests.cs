@@ -44,9 +44,10 @@ namespace SOLRANEX.Tests
             WaitForJobs();
 
             Assert.Equal(id, (long)Post("ExecuteWallet", Wallet("00", "RRN-1", 10000))["ReferenceNumber"]);
+            Assert.Single(PostAtOnce("ExecuteWallet", 12, _ => Wallet("00", "RRN-2", 10000)).Select(response => (long)response["ReferenceNumber"]).Distinct());
             WaitForJobs();
-            Assert.Equal("1", Sql("SELECT count(*) FROM \"Transaction\""));
-            Assert.Equal("1", Sql("SELECT count(*) FROM CommunicationLog WHERE OperationName = 'ExecuteWallet'"));
+            Assert.Equal("2", Sql("SELECT count(*) FROM \"Transaction\""));
+            Assert.Equal("2", Sql("SELECT count(*) FROM CommunicationLog WHERE OperationName = 'ExecuteWallet'"));
         }
 
         [Fact]

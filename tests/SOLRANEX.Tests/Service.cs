@@ -56,6 +56,16 @@ namespace SOLRANEX.Tests
             return JObject.Parse(client.PostAsync(serviceUrl + "/PWMSManagement/" + cube, content).Result.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>Posts the requests at once, each from its own thread; answers the responses.</summary>
+        protected JObject[] PostAtOnce(string cube, int count, Func<int, object> request)
+        {
+            var responses = new JObject[count];
+            var threads = Enumerable.Range(0, count).Select(i => new Thread(() => responses[i] = Post(cube, request(i)))).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+            return responses;
+        }
+
         /// <summary>Runs the statements; answers the first column of the first row.</summary>
         protected static string Sql(string sql)
         {

@@ -127,6 +127,9 @@ namespace SOLRANEX.PWMSManagement
                         qrOrder = SOLRANEX.DBHelper.QROrderDBHelper.GetQROrderByPWMSTxnId((long)requestParameter.PWMSTxnId);
                     }
                     
+                    //one request at a time checks its reference and stores it, so that a retry is not stored twice
+                    lock (txnLock)
+                    {
                     var transactions = SOLRANEX.DBHelper.TransactionDBHelper.GetTransactionsByExternalReceiptNumber(requestParameter.ReferenceNumber);
                     if (transactions != null && transactions.Count > 0)
                     {
@@ -324,6 +327,7 @@ namespace SOLRANEX.PWMSManagement
                         {
                             ShadowBalanceSucess(senderTransaction, senderMerchant, requestParameter.FeeAmount, requestParameter.TipAmount);
                         }
+                    }
                     }
 
                     //Set internal response
