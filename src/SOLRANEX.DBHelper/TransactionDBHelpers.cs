@@ -85,7 +85,7 @@ namespace SOLRANEX.DBHelper
             {
                 return TransactionDBHelper.Save(notification, notification.Id, x => x.Id);
             }
-            catch (DbUpdateException) when (notification.Id == 0 && notification.PWMSTransId != null)
+            catch (DbUpdateException) when (notification.Id == 0 && notification.PWMSTransId != null && GetUserNotification(notification.PWMSTransId.Value) != null)
             {
                 return -30;
             }

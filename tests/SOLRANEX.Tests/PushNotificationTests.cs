@@ -34,6 +34,16 @@ namespace SOLRANEX.Tests
         }
 
         [Fact]
+        public void AFailedSaveAnswersATicketAndHoldsUpNoLaterRequest()
+        {
+            Sql("CREATE TRIGGER NoInsert BEFORE INSERT ON UserNotification BEGIN SELECT RAISE(ABORT, 'disk full'); END");
+            Ticket(Post("PushNotification", Request(1001, 5001)));
+            Sql("DROP TRIGGER NoInsert");
+
+            Assert.All(PostAtOnce("PushNotification", 8, i => Request(1001, 5002 + i)), response => Assert.Equal("Success", (string)response["MWMessage"]));
+        }
+
+        [Fact]
         public void WithSecureHashOnEveryFieldIsSigned()
         {
             string hash = SecureHashOn("CardAcceptorIDcode=1001&DateTimeLocalTrxn=20261210120000&FormatAmount=EGP 50.00&FormatAmount_Ar=ج.م 50.00&From=01001234567" +

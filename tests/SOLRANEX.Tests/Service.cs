@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Hangfire;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
@@ -56,14 +57,12 @@ namespace SOLRANEX.Tests
             return JObject.Parse(client.PostAsync(serviceUrl + "/PWMSManagement/" + cube, content).Result.Content.ReadAsStringAsync().Result);
         }
 
-        /// <summary>Posts the requests at once, each from its own thread; answers the responses.</summary>
+        /// <summary>Posts the requests at once, each from its own thread; answers the responses, or fails when they are not all answered in ten seconds.</summary>
         protected JObject[] PostAtOnce(string cube, int count, Func<int, object> request)
         {
-            var responses = new JObject[count];
-            var threads = Enumerable.Range(0, count).Select(i => new Thread(() => responses[i] = Post(cube, request(i)))).ToList();
-            threads.ForEach(thread => thread.Start());
-            threads.ForEach(thread => thread.Join());
-            return responses;
+            var posts = Enumerable.Range(0, count).Select(i => Task.Factory.StartNew(() => Post(cube, request(i)), TaskCreationOptions.LongRunning)).ToArray();
+            Assert.True(Task.WaitAll(posts, TimeSpan.FromSeconds(10)), "not all answered");
+            return posts.Select(post => post.Result).ToArray();
         }
 
         /// <summary>Runs the statements; answers the first column of the first row.</summary>

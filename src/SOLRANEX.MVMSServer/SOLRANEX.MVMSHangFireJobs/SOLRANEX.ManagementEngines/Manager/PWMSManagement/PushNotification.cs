@@ -89,9 +89,16 @@ namespace SOLRANEX.PWMSManagement
                 notify.PWMSTransId = requestParameter.PWMSTxnId;
                 notify.ISOQR = requestParameter.ISOQR;
                 if(merchant!=null) notify.MerchantRefId = merchant.MerchantRefId;
+                long notificationId;
                 mut.WaitOne();
-                long notificationId = UserNotificationDBHelper.SaveNotification(notify);
-                mut.ReleaseMutex();
+                try
+                {
+                    notificationId = UserNotificationDBHelper.SaveNotification(notify);
+                }
+                finally
+                {
+                    mut.ReleaseMutex();
+                }
                 if (notificationId == -30)
                 {
                     responseParameter.MWMessage = "Success";
