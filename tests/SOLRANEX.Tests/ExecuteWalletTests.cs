@@ -113,6 +113,19 @@ namespace SOLRANEX.Tests
         }
 
         [Fact]
+        public void RefundWithoutItsOriginalIsRefusedAndNotStored()
+        {
+            Post("ExecuteWallet", Wallet("03", "RRN-2", 5000, new { SenderIDcode = 1002, SenderTerminalID = 2002 }));
+            WaitForJobs();
+
+            Ticket(Post("ExecuteWallet", Wallet("11", "RRN-3", 4000, new { OriginalTahweelTransactionId = "RRN-9" })));
+            Ticket(Post("ExecuteWallet", Wallet("08", "RRN-3", 4000, new { OriginalTahweelTransactionId = "RRN-2" }))); // 08 refunds a payment only
+            Ticket(Post("ExecuteWallet", Wallet("09", "RRN-3", 1000, new { SenderIDcode = 1002, SenderTerminalID = 2002, OriginalTahweelTransactionId = "RRN-9" })));
+            WaitForJobs();
+            Assert.Equal("0", Sql("SELECT count(*) FROM \"Transaction\" WHERE ExternalReceiptNo = 'RRN-3'"));
+        }
+
+        [Fact]
         public void TopUpPastTheShadowBalanceIsRefused()
         {
             var response = Post("ExecuteWallet", Wallet("04", "RRN-4", 200000));

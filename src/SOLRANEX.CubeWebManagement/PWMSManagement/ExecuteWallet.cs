@@ -811,6 +811,13 @@ namespace SOLRANEX.PWMSManagement
                 }
             }
 
+            //a refund is stored only with its original (an M2M refund's receive leg is not linked, but needs one too)
+            if (transactionType.IsRefund && transaction.OriginalTxnId == null
+                && (TxnTypeId != (int)TransactionTypeLookup.M2MRefundReceive || originalTransactions == null || !originalTransactions.Any()))
+            {
+                throw new SOLRANEXBusinessException(MwServerConstants.TransactionError);
+            }
+
             if (qrOrder != null)
             {
                 transaction.OrderId = Convert.ToString(qrOrder.Id);
