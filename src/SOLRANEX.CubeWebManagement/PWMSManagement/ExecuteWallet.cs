@@ -733,7 +733,7 @@ namespace SOLRANEX.PWMSManagement
 
                             confirmPaymentOrderReq.TerminalId = terminal.TerminalId.ToString();
                             confirmPaymentOrderReq.MerchantId = merchant.MerchantId.ToString();
-                            confirmPaymentOrderReq.DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddhhmmss");
+                            confirmPaymentOrderReq.DateTimeLocalTrxn = DateTime.Now.ToString("yyyyMMddHHmmss");
                             PayLinkManagement.ConfirmPaymentOrderService confirmPaymentService = new PayLinkManagement.ConfirmPaymentOrderService()
                             {
                                 AllowAnonymous = true

@@ -123,7 +123,7 @@ namespace SOLRANEX.PWMSManagement
                     TerminalMerchant terminalMerchant = TerminalMerchantDBHelper.GetTerminalMerchantByNodeId(terminal.NodeId, merchant.MerchantRefId);
                     messageToBeLogged.AppendLine(string.Format("Cube: After fetching terminalMerchant {0} ", DateTime.Now));
 
-                    if (merchant.MerchantRefId != terminalMerchant.MerchantRefId)
+                    if (terminalMerchant != null && merchant.MerchantRefId != terminalMerchant.MerchantRefId)
                     {
                         merchant = MerchantDBHelper.GetMerchant(terminalMerchant.MerchantRefId, false);
                     }
@@ -166,7 +166,7 @@ namespace SOLRANEX.PWMSManagement
 
                     // Check that terminal exists on Merchant
                     messageToBeLogged.AppendLine(string.Format("Cube: Before fetching terminalMerchant {0} ", DateTime.Now));
-                    TerminalMerchant terminalMerchant = TerminalMerchantDBHelper.GetTerminalMerchantByNodeId(terminal.NodeId, merchant.MerchantRefId);
+                    TerminalMerchant terminalMerchant = terminal == null ? null : TerminalMerchantDBHelper.GetTerminalMerchantByNodeId(terminal.NodeId, merchant.MerchantRefId);
                     messageToBeLogged.AppendLine(string.Format("Cube: After fetching terminalMerchant {0} ", DateTime.Now));
                     if (terminalMerchant == null)
                     {
