@@ -79,9 +79,11 @@ namespace SOLRANEX.Tests
         protected static void WaitForJobs()
         {
             var monitor = JobStorage.Current.GetMonitoringApi();
-            for (int i = 0; i < 200 && monitor.EnqueuedCount("default") + monitor.ProcessingCount() > 0; i++)
+            // a job just fetched counts neither as enqueued nor as processing, so none must show twice in a row
+            for (int i = 0, idle = 0; i < 200 && idle < 2; i++)
             {
                 Thread.Sleep(50);
+                idle = monitor.EnqueuedCount("default") + monitor.ProcessingCount() > 0 ? 0 : idle + 1;
             }
         }
 
