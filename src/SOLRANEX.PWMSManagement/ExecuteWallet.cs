@@ -1370,4 +1370,7 @@ namespace SOLRANEX.PWMSManagement
             return result;
         }
     }
+    public class ExecuteWallet : ExecuteWallet<WalletTrxnReq, WalletTrxnRes>
+    {
+    }
 }

@@ -242,8 +242,9 @@ namespace SOLRANEX.PWMSManagement
 
     }
 
-    public class ExecuteWallet : ExecuteWallet<WalletTrxnReq, WalletTrxnRes>
+    public class UnregisterMerchant : UnregisterMerchant<UnregisterWalletMerchantReq, UnregisterWalletMerchantRes>
     {
+
     }
 
 }

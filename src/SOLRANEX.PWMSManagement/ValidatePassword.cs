@@ -208,4 +208,7 @@ namespace SOLRANEX.PWMSManagement
             return false;
         }
     }
+    public class ValidatePassword : ValidatePassword<ValidatePasswordReq, ValidatePasswordRes>
+    {
+    }
 }

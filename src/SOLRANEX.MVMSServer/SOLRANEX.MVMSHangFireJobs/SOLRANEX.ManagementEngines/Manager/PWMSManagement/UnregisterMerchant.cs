@@ -1,9 +1,0 @@
-using Common.Message.PWMSMessages;
-
-namespace SOLRANEX.PWMSManagement
-{
-    public class UnregisterMerchant : UnregisterMerchant<UnregisterWalletMerchantReq, UnregisterWalletMerchantRes>
-    {
-
-    }
-}
