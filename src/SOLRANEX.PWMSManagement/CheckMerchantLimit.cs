@@ -106,7 +106,7 @@ namespace SOLRANEX.PWMSManagement
                 messageToBeLogged.AppendLine(string.Format("Cube: Before fetching merchantChannel {0} ", DateTime.Now));
                 FetchMerchantChannelRes objFetchMerchantChannelRes = objFetchMerchantChannel.ExecuteOperation(new FetchMerchantChannelReq() { Merchant = merchant });
                 messageToBeLogged.AppendLine(string.Format("Cube: After fetching merchantChannel {0} ", DateTime.Now));
-                if ((objTransactionTypes.TransactionTypeId == 6 || objTransactionTypes.TransactionTypeId == 8) && string.IsNullOrEmpty(requestParameter.RefNumber) && objFetchMerchantChannelRes.IsPresentment)
+                if ((objTransactionTypes.TransactionTypeId == (int)TransactionTypeLookup.QRPaymentPresentment || objTransactionTypes.TransactionTypeId == (int)TransactionTypeLookup.Payment) && string.IsNullOrEmpty(requestParameter.RefNumber) && objFetchMerchantChannelRes.IsPresentment)
                 {
                     responseParameter.IsValidMerchantBalanceLimit = false;
                     responseParameter.IsValidTransaction = false;
@@ -155,7 +155,7 @@ namespace SOLRANEX.PWMSManagement
                             this.ExternalResponse = Newtonsoft.Json.JsonConvert.SerializeObject(orderDetailsInqExternalRes);
                             if (orderDetailsInqExternalRes != null && orderDetailsInqExternalRes.Success)
                             {
-                                if (orderDetailsInqExternalRes.OrderStatus != 0 && orderDetailsInqExternalRes.OrderStatus != 5)
+                                if (orderDetailsInqExternalRes.OrderStatus != (int)OrderPaymentStatus.New && orderDetailsInqExternalRes.OrderStatus != (int)OrderPaymentStatus.PartiallyPaid)
                                 {
                                     responseParameter.IsOrderValid = false;
                                     throw new SOLRANEXSystemException(string.Format(MwServerConstants.InvalidOrder, ((OrderPaymentStatus)orderDetailsInqExternalRes.OrderStatus).ToString()));
@@ -187,7 +187,7 @@ namespace SOLRANEX.PWMSManagement
                     // In case of Sale, Sale with Cash Back or TIP
                     // No need to validate the transaction limits in case of Refund, Sale Void or Refund Void
                     responseParameter.IsValidTransaction = true;
-                    if (!requestParameter.SameAmount && (objTransactionTypes.TransactionTypeId == 8 || objTransactionTypes.TransactionTypeId == 6))
+                    if (!requestParameter.SameAmount && (objTransactionTypes.TransactionTypeId == (int)TransactionTypeLookup.Payment || objTransactionTypes.TransactionTypeId == (int)TransactionTypeLookup.QRPaymentPresentment))
                     {
                         responseParameter.IsValidTransaction = !merchant.IsPresentment;
                     }

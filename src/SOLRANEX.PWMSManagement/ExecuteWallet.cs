@@ -164,12 +164,12 @@ namespace SOLRANEX.PWMSManagement
                             MessageTypeConstants.MT700.ToString());
 
                         List<Transaction> OriginalTransactions = null;
-                        if (transactionTypes.IsRefund || transactionTypes.TransactionTypeId == 29 || transactionTypes.TransactionTypeId == 14)
+                        if (transactionTypes.IsRefund || transactionTypes.TransactionTypeId == (int)TransactionTypeLookup.TopUp || transactionTypes.TransactionTypeId == (int)TransactionTypeLookup.M2MRefundSend)
                         {
                             OriginalTransactions = DBHelper.TransactionDBHelper.GetTransactionsByExternalReceiptNumber(referenceNumber: requestParameter.OriginalTahweelTransactionId);
                         }
 
-                        if (transactionTypes.TransactionTypeId == 29)
+                        if (transactionTypes.TransactionTypeId == (int)TransactionTypeLookup.TopUp)
                         {
                             decimal amount = requestParameter.AmountTrxn + requestParameter.FeeAmount + requestParameter.TipAmount;
                             //Validate wallet balance is sufficient
@@ -180,7 +180,7 @@ namespace SOLRANEX.PWMSManagement
                                 CurrentMerchant = merchant,
                                 TxnAmount = amount.ToString(),
                                 TerminalId = Convert.ToString(terminal.TerminalId),
-                                TxnTypeId = 29,
+                                TxnTypeId = (int)TransactionTypeLookup.TopUp,
                                 CurrencyId = Convert.ToInt32(SOLRANEXConstants.EGPCurrencyCode)
                             });
                             messageToBeLogged.AppendLine("Cube: After ShadowBalanceCheckLimit " + DateTime.Now + " ");
@@ -336,7 +336,7 @@ namespace SOLRANEX.PWMSManagement
                     //Update payment status or not
                     bool isUseSignalR = false;
                     bool.TryParse(Framework.Manager.SysConfigurationManager.GetConfParameterValue(ConfParameterConstants.IsUseSignalR), out isUseSignalR);
-                    if (isUseSignalR && qrOrder != null && qrOrder.OrderSource == 2)
+                    if (isUseSignalR && qrOrder != null && qrOrder.OrderSource == (int)OrderSources.MerchantWebsite)
                     {
                         BackgroundJob.Enqueue(() => CheckTxnStatus(qrOrder));
                     }
@@ -561,9 +561,9 @@ namespace SOLRANEX.PWMSManagement
                     amount = AmountConverter.ConvertFromPiaster(Convert.ToDecimal(requestParameter.AmountTrxn + requestParameter.TipAmount + requestParameter.FeeAmount), 2);
 
                 //if the transaction is topup or cashout
-                if (txnType.TransactionTypeId == 27 || txnType.TransactionTypeId == 28 || txnType.TransactionTypeId == 29)
+                if (txnType.TransactionTypeId == (int)TransactionTypeLookup.CashIn || txnType.TransactionTypeId == (int)TransactionTypeLookup.CashOut || txnType.TransactionTypeId == (int)TransactionTypeLookup.TopUp)
                 {
-                    NotificationMessagesEnum msgKey = txnType.TransactionTypeId == 29 ? NotificationMessagesEnum.TopUpCompleted : txnType.IsRefund ? NotificationMessagesEnum.CashedoutRefundCompleted : NotificationMessagesEnum.CashedOutCompleted;
+                    NotificationMessagesEnum msgKey = txnType.TransactionTypeId == (int)TransactionTypeLookup.TopUp ? NotificationMessagesEnum.TopUpCompleted : txnType.IsRefund ? NotificationMessagesEnum.CashedoutRefundCompleted : NotificationMessagesEnum.CashedOutCompleted;
                     notification.Message = string.Format(GetNotificationMessage(msgKey, CUBELang.En), FormatAmount(string.Format("{0:N2}", amount), PWMSCommunicatorConstants.Currency));
                     notification.MessageAr = string.Format(GetNotificationMessage(msgKey, CUBELang.Ar), FormatAmount(string.Format("{0:N2}", amount), PWMSCommunicatorConstants.CurrencyAr));
                 }
@@ -583,7 +583,7 @@ namespace SOLRANEX.PWMSManagement
                 if (walletAccount != null && walletAccount.IsParent)
                 {
                     //Desposit or Withdrawal
-                    if (txnType.TransactionTypeId == 27 || txnType.TransactionTypeId == 28 || txnType.TransactionTypeId == 29)
+                    if (txnType.TransactionTypeId == (int)TransactionTypeLookup.CashIn || txnType.TransactionTypeId == (int)TransactionTypeLookup.CashOut || txnType.TransactionTypeId == (int)TransactionTypeLookup.TopUp)
                     {
                         notification.To = requestParameter.CashTxnTerminalId;
                         notification.ToName = requestParameter.CashTxnTerminalId;
@@ -603,7 +603,7 @@ namespace SOLRANEX.PWMSManagement
                 else
                 {
                     //Desposit or withdrawal
-                    if (txnType.TransactionTypeId == 27 || txnType.TransactionTypeId == 28 || txnType.TransactionTypeId == 29)
+                    if (txnType.TransactionTypeId == (int)TransactionTypeLookup.CashIn || txnType.TransactionTypeId == (int)TransactionTypeLookup.CashOut || txnType.TransactionTypeId == (int)TransactionTypeLookup.TopUp)
                     {
                         notification.To = requestParameter.CashTxnTerminalId;
                         notification.ToName = requestParameter.CashTxnTerminalId;
@@ -768,7 +768,7 @@ namespace SOLRANEX.PWMSManagement
             transaction.MerchantRefId = merchant.MerchantRefId;
             transaction.TerminalId = terminal.TerminalId;
             transaction.TerminalNodeId = terminal.NodeId;
-            transaction.CurrencyId = 818;
+            transaction.CurrencyId = Convert.ToInt32(SOLRANEXConstants.EGPCurrencyCode);
             transaction.ResponseCode = (int)Common.Constants.MiGSResponseCodes.Accepted;
             transaction.Mobile = mobileNumber;
             transaction.TxnTypeId = TxnTypeId;
@@ -790,21 +790,21 @@ namespace SOLRANEX.PWMSManagement
                             //check filter from_type
                             int from_type = CacheManager.Instance.TransactionTypesList.Where(x => x.TransactionTypeId == txn.TxnTypeId).FirstOrDefault().TransactionTypeId;
 
-                            if ((from_type == 7 && transactionType.TransactionTypeId == 14)
-                                    || (from_type == 8 && transactionType.TransactionTypeId == 13)
-                                    || transactionType.TransactionTypeId == 12)
+                            if ((from_type == (int)TransactionTypeLookup.M2MReceive && transactionType.TransactionTypeId == (int)TransactionTypeLookup.M2MRefundSend)
+                                    || (from_type == (int)TransactionTypeLookup.Payment && transactionType.TransactionTypeId == (int)TransactionTypeLookup.PaymentRefund)
+                                    || transactionType.TransactionTypeId == (int)TransactionTypeLookup.Refund)
                             {
                                 transaction.OriginalTxnId = txn.ID;
                             }
                             //if cashin or topup refund
-                            if (TxnTypeId != 13 && TxnTypeId != 12)
+                            if (TxnTypeId != (int)TransactionTypeLookup.PaymentRefund && TxnTypeId != (int)TransactionTypeLookup.Refund)
                             {
                                 txn.IsRefunded = true;
                                 TransactionDBHelper.SaveTransaction(txn);
                             }
                         }
                     }
-                    else if(transactionType.TransactionTypeId == 29)
+                    else if(transactionType.TransactionTypeId == (int)TransactionTypeLookup.TopUp)
                     {
                         transaction.OriginalTxnId = originalTransactions.First().ID;
                     }
@@ -911,7 +911,7 @@ namespace SOLRANEX.PWMSManagement
         public void NotifyTransaction(int feeAmount, int tipAmount, string reference, Merchant merchant, Terminal terminal,
              int TxnTypeId, string payerAccount, Transaction notificationTxn, string merchantReference, Transaction transaction, Hangfire.Server.PerformContext context)
         {
-            int resFlag = 1, resFlag2 = 1;
+            int resFlag = (int)ReportedState.NoNotifyUrl, resFlag2 = (int)ReportedState.NoNotifyUrl;
             //Get notification configuration for integration response
             Framework.Core.FetchMerchantChannel fetchMerchantChannel = new Framework.Core.FetchMerchantChannel();
             Common.Message.Framework.core.FetchMerchantChannelRes merchantChannel = fetchMerchantChannel.ExecuteOperation(new Common.Message.Framework.core.FetchMerchantChannelReq
@@ -927,7 +927,7 @@ namespace SOLRANEX.PWMSManagement
                 {
                     if (!string.IsNullOrWhiteSpace(merchantChannel.NotifyURL))
                     {
-                        resFlag = 2;
+                        resFlag = (int)ReportedState.Pending;
                         //Notification URL exists
                         string secretKey = string.Empty;
                         if (!string.IsNullOrWhiteSpace(merchantChannel.NotifySecretKey))
@@ -973,7 +973,7 @@ namespace SOLRANEX.PWMSManagement
 
                     if (!string.IsNullOrWhiteSpace(merchantChannel.AggNotifyURL))
                     {
-                        resFlag2 = 2;
+                        resFlag2 = (int)ReportedState.Pending;
                         // Start of Aggregator Notification 
                         //Notification URL exists
                         merchantChannel.NotifyURL = merchantChannel.AggNotifyURL;
@@ -1051,7 +1051,7 @@ namespace SOLRANEX.PWMSManagement
             transaction.MerchantRefId = merchant.MerchantRefId;
             transaction.TerminalId = terminal.TerminalId;
             transaction.TerminalNodeId = terminal.NodeId;
-            transaction.CurrencyId = 818;
+            transaction.CurrencyId = Convert.ToInt32(SOLRANEXConstants.EGPCurrencyCode);
             transaction.TxnTypeId = TxnTypeId;
             transaction.AggregatorId = merchant.AggregatorId;
             transaction.ResponseCode = Convert.ToInt32(InternalTransactionResponseCodeEnum.BusinessException);
