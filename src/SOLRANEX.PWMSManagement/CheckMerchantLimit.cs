@@ -42,7 +42,7 @@ namespace SOLRANEX.PWMSManagement
         {
             CommunicationLog log = new CommunicationLog();
             log.MerchantRefId = merchant == null ? (int?)null : merchant.MerchantRefId;
-            log.RequestDateTime = request.DateTimeLocalTrxn; ;
+            log.RequestDateTime = request.DateTimeLocalTrxn;
             return log;
         }
 

@@ -124,7 +124,7 @@ namespace SOLRANEX.PWMSManagement
 
                     if (qrOrder == null && requestParameter.PWMSTxnId > 0)
                     {
-                        qrOrder = SOLRANEX.DBHelper.QROrderDBHelper.GetQROrderByPWMSTxnId((long)requestParameter.PWMSTxnId);
+                        qrOrder = SOLRANEX.DBHelper.QROrderDBHelper.GetQROrderByPWMSTxnId(requestParameter.PWMSTxnId);
                     }
                     
                     //one request at a time checks its reference and stores it, so that a retry is not stored twice
@@ -661,7 +661,7 @@ namespace SOLRANEX.PWMSManagement
                     TxnAmount = transaction.Amount.GetValueOrDefault().ToString(),
                     TrxnId = transaction.ID,
                     NetAmount = Framework.Manager.TransactionManager.CalcNetSettlement(transaction.TxnTypeId, Convert.ToDecimal(transaction.Amount), Convert.ToDecimal(tipAmount),
-                    Convert.ToDecimal(feeAmount), AMSService.GetAcquirerFees(Convert.ToDecimal(transaction.Amount), currMerchant.MerchantRefId, currMerchant.BankId, transaction.TxnTypeId, (int?)transaction.CurrencyId), MDRValue, currMerchant.BankId.GetValueOrDefault()),
+                    Convert.ToDecimal(feeAmount), AMSService.GetAcquirerFees(Convert.ToDecimal(transaction.Amount), currMerchant.MerchantRefId, currMerchant.BankId, transaction.TxnTypeId, transaction.CurrencyId), MDRValue, currMerchant.BankId.GetValueOrDefault()),
                     MDRValue = MDRValue,
                     TerminalId = Convert.ToString(transaction.TerminalId),
                     TxnTypeId = transaction.TxnTypeId,
@@ -702,7 +702,7 @@ namespace SOLRANEX.PWMSManagement
             
                 if (requestParameter.PWMSTxnId > 0)
                 {
-                    var qrOrder = SOLRANEX.DBHelper.QROrderDBHelper.GetQROrderByPWMSTxnId((long)requestParameter.PWMSTxnId);
+                    var qrOrder = SOLRANEX.DBHelper.QROrderDBHelper.GetQROrderByPWMSTxnId(requestParameter.PWMSTxnId);
                     if (qrOrder != null && !string.IsNullOrWhiteSpace(qrOrder.OrderId))
                     {
                         //Get Order by ID
@@ -719,7 +719,6 @@ namespace SOLRANEX.PWMSManagement
                             orderReq.POID = qrOrder.OrderId;
                         }
 
-                        string requestM = Newtonsoft.Json.JsonConvert.SerializeObject(orderReq);
                         orderRes = SOLRANEX.HostsCommunicatorEngine.InvoiceCloudCommunicator.Instance.SendRequest<OrderDetailsInqExternalRes>(orderReq, Common.Constants.InvoiceCloudCommunicatorServices.OrderDetails, RequestLanguage);
 
                         if (orderRes != null && orderRes.Success)
@@ -738,7 +737,7 @@ namespace SOLRANEX.PWMSManagement
                             {
                                 AllowAnonymous = true
                             };
-                            var confirm = confirmPaymentService.ExecuteOperation(confirmPaymentOrderReq);
+                            confirmPaymentService.ExecuteOperation(confirmPaymentOrderReq);
                         }
                     }
                 }
@@ -882,8 +881,7 @@ namespace SOLRANEX.PWMSManagement
                 }
             }
 
-            Transaction transactionNotificationChange = new Transaction();//to avoid referenced
-            transactionNotificationChange = (Common.DbPropertyLayer.Transaction)transaction.Shallowcopy();
+            Transaction transactionNotificationChange = (Transaction)transaction.Shallowcopy();//to avoid referenced
 
             return new Tuple<Transaction, Transaction>(transaction, transactionNotificationChange);
         }

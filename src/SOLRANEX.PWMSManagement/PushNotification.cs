@@ -105,15 +105,14 @@ namespace SOLRANEX.PWMSManagement
                     return;
                 }
 
-                var user = UserProfileDBHelper.GetMerchantUserProfiles(merchant.MerchantRefId).FirstOrDefault(x => x.FBToken != null); ;
+                var user = UserProfileDBHelper.GetMerchantUserProfiles(merchant.MerchantRefId).FirstOrDefault(x => x.FBToken != null);
                 if (user != null)
                 {
                     var fbToken = user.FBToken;
                     var templateId = (int)FirebaseTemplateIds.Transaction;
                     var message = (user.Lang != null && user.Lang != CUBELang.English.ToString()) ? notify.MessageAr : notify.Message;
-                    var transactionId = notificationId;
                     var lang = (user.Lang != null && user.Lang != CUBELang.English.ToString()) ? CUBELang.Arabic : CUBELang.English;
-                    PushNotificationManager.NotifyAsync(fbToken, templateId, message, transactionId, lang, requestParameter.PWMSTxnId.ToString(), null, "R2P");
+                    PushNotificationManager.NotifyAsync(fbToken, templateId, message, notificationId, lang, requestParameter.PWMSTxnId.ToString(), null, "R2P");
                 }
 
                 responseParameter.MWMessage = "Success";
