@@ -60,18 +60,18 @@ namespace SOLRANEX.PWMSManagement
 
                         WalletAccount currMerOldInfo = WalletAccountDBHelper.GetWalletAccountById(merchant.WalletAccountId.Value);
 
-                        SaveMerchantReq savemerchreq1 = new SaveMerchantReq();
-                        savemerchreq1.MerchantWalletAccount = currMerOldInfo;
+                        SaveMerchantReq oldDataRequest = new SaveMerchantReq();
+                        oldDataRequest.MerchantWalletAccount = currMerOldInfo;
 
-                        SaveMerchantReq savemerchreq2 = new SaveMerchantReq();
-                        savemerchreq2.MerchantWalletAccount = new WalletAccount();
+                        SaveMerchantReq newDataRequest = new SaveMerchantReq();
+                        newDataRequest.MerchantWalletAccount = new WalletAccount();
 
 
-                        SaveMerchant savemerch = new SaveMerchant();
-                        savemerch.PipelineAction = PipelineActions.Add;
-                        savemerch.PipelineOperation = PipelineOperations.Delete;
-                        savemerch.FillCurrentDataForAuditFromRequest(savemerchreq1);
-                        oldDataSerialized = Newtonsoft.Json.JsonConvert.SerializeObject(savemerch.GetChangingForAudit(savemerchreq2, false, null));
+                        SaveMerchant saveMerchant = new SaveMerchant();
+                        saveMerchant.PipelineAction = PipelineActions.Add;
+                        saveMerchant.PipelineOperation = PipelineOperations.Delete;
+                        saveMerchant.FillCurrentDataForAuditFromRequest(oldDataRequest);
+                        oldDataSerialized = Newtonsoft.Json.JsonConvert.SerializeObject(saveMerchant.GetChangingForAudit(newDataRequest, false, null));
                         string action = string.Format(PipeLineActionsConstants.AuditActionMessage, "Maker", "System", PipelineOperations.Delete.ToString());
 
 
@@ -98,7 +98,7 @@ namespace SOLRANEX.PWMSManagement
                 this.ExternalResponse = Newtonsoft.Json.JsonConvert.SerializeObject(responseParameter);
                 this.SaveCommunicationLogsAndExceptionLogs(this.FillCommunicationLogObj(requestParameter), out currCommunicationLog);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
 
                 string mwMessage = string.Empty;
@@ -107,7 +107,7 @@ namespace SOLRANEX.PWMSManagement
                 responseParameter.MWMessage = mwMessage;
                 this.ExternalResponse = Newtonsoft.Json.JsonConvert.SerializeObject(responseParameter);
                 this.SaveCommunicationLogsAndExceptionLogs(this.FillCommunicationLogObj(requestParameter), out currCommunicationLog);
-                long exId = Framework.Manager.LogManager.LogException(ex1, currCommunicationLog);
+                long exId = Framework.Manager.LogManager.LogException(ex, currCommunicationLog);
                 if (exId > 0)
                 {
                     mwMessage = string.Format(MwServerConstants.ErrorTicketFormat, exId) + ":" + mwMessage;
@@ -115,9 +115,7 @@ namespace SOLRANEX.PWMSManagement
                     if (currCommunicationLog > 0)
                     {
                         String encryptedResponse = RC5DataEncryption.EncryptData(Newtonsoft.Json.JsonConvert.SerializeObject(responseParameter));
-                        long extraResTime = 0;
-                        long currCommunicationLogCp = currCommunicationLog;
-                        Framework.Manager.LogManager.LogCommunicationMessageAsync(null, encryptedResponse, null, null, extraResTime, null, null, null, null, 0, null, currCommunicationLogCp);
+                        Framework.Manager.LogManager.LogCommunicationMessageAsync(null, encryptedResponse, null, null, 0, null, null, null, null, 0, null, currCommunicationLog);
                     }
                 }
             }
@@ -229,13 +227,13 @@ namespace SOLRANEX.PWMSManagement
 
         public override CommunicationLog FillCommunicationLogObj(T request)
         {
-            CommunicationLog log1 = new CommunicationLog
+            CommunicationLog log = new CommunicationLog
             {
                 RequestDateTime = request.DateTimeLocalTrxn,
                 MerchantRefId = merchant == null ? (int?)null : merchant.MerchantRefId,
                 TerminalNodeId = merchantTerminal == null ? (int?)null : merchantTerminal.NodeId,
             };
-            return log1;
+            return log;
         }
 
 
